@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using IxvoLio.Abp.LowCode.Dtos.DesignDtos;
-using IxvoLio.Abp.LowCode.Dtos.LowCodeTypeDtos;
 using IxvoLio.Abp.LowCode.Entities;
 using IxvoLio.Abp.LowCode.Repositories;
 

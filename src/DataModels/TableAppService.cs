@@ -7,11 +7,9 @@ using Microsoft.AspNetCore.Authorization;
 using Volo.Abp;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
-using IxvoLio.Abp.LowCode.Const;
 using IxvoLio.Abp.LowCode.Dtos;
 using IxvoLio.Abp.LowCode.Dtos.TableDtos;
 using IxvoLio.Abp.LowCode.Entities;
-using IxvoLio.Abp.LowCode.Extensions;
 using IxvoLio.Abp.LowCode.Repositories;
 
 namespace IxvoLio.Abp.LowCode.DataModels
