@@ -145,7 +145,7 @@ namespace IxvoLio.Abp.LowCode
                 //1.获取填充的数据
                 tt.Data = await _dataModelRepository.GetListAsync(tableItem.Id, filter);
                 //2.获取指标下数据表的字段数据
-                var ap = await ApplyTableAsync(tableItem.Id);
+                var ap = await ApplyTableAsync(tableGroup.ApplyTables.First(at => at.TableId == tableItem.Id).Id);
                 if (ap is not null && !ap.ApplyFieldGroups.IsNullOrEmpty()) //有字段组
                 {
                     foreach (var g in ap.ApplyFieldGroups)
@@ -185,7 +185,7 @@ namespace IxvoLio.Abp.LowCode
                 var target = fieldList.FirstOrDefault(f => f.Code.ToLower() == kv.Key.ToLower());
                 if (target is not null && !target.Rules.IsNullOrEmpty())
                 {
-                    foreach (var rule in target.Rules)
+                    foreach (var rule in target.Rules.Where(r => kv.Value is not null || r.VerifyType == VerifyType.Required))
                     {
                         var checkvalue = kv.Value;
                         switch (rule.VerifyType)
