@@ -102,8 +102,9 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
             foreach (var data in list)
             {
                 var id = IdOf(data);
-                if (id != null && await UpdateAsync(table, id, data, null) > 0) count++;
-                else if (await InsertAsync(table, data) != null) count++;
+                if (id != null && await GetAsync(tableId, id, new[] { IdColumn }) != null) await UpdateAsync(table, id, data, null);
+                else await InsertAsync(table, data);
+                count++;
             }
             return count;
         }

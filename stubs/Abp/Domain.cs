@@ -63,8 +63,8 @@ namespace Volo.Abp.Domain.Repositories
 namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
 {
     /// <summary>
-    /// There is no unit of work here: every write is saved at once, and the change tracker is then
-    /// cleared so that later reads load fresh entities (navigation collections load lazily).
+    /// There is no unit of work here: every write is saved at once; after an insert or delete the
+    /// change tracker is cleared so that later reads load fresh entities (collections load lazily).
     /// </summary>
     public class EfCoreRepository<TDbContext, TEntity, TKey> : IRepository<TEntity, TKey>
         where TDbContext : DbContext
@@ -103,7 +103,8 @@ namespace Volo.Abp.Domain.Repositories.EntityFrameworkCore
         public virtual async Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false)
         {
             DbSet.Update(entity);
-            await SaveAsync();
+            // The updated entity stays tracked, so its collections still load for the result.
+            await DbContext.SaveChangesAsync();
             return entity;
         }
 
