@@ -9,7 +9,7 @@ using ClosedXML.Excel;
 
 namespace Aspose.Cells;
 
-public enum SaveFormat { Xlsx = 6 }
+public enum SaveFormat { Xlsx }
 
 public class OoxmlSaveOptions { public OoxmlSaveOptions(SaveFormat saveFormat) { } }
 

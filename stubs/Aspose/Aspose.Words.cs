@@ -15,7 +15,7 @@ using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Aspose.Words;
 
-public enum SaveFormat { Pdf = 40 }
+public enum SaveFormat { Pdf }
 
 public class Document
 {
