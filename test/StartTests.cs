@@ -1,4 +1,6 @@
+using System;
 using System.Threading.Tasks;
+using IxvoLio.Abp.LowCode.Dtos.PackageDtos;
 using IxvoLio.Abp.LowCode.Dtos.GroupDtos;
 using IxvoLio.Abp.LowCode.Entities;
 using Volo.Abp.ObjectMapping;
@@ -14,5 +16,12 @@ public class StartTests
         await using var app = await TestApp.StartAsync();
         var dto = app.Get<IObjectMapper<LowCodeApplicationModule>>().Map<Group, GroupDto>(new Group { Code = "G1", Name = "Group", SortIndex = 3 });
         Assert.Equal(("G1", "Group", 3), (dto.Code, dto.Name, dto.SortIndex));
+    }
+
+    [Fact]
+    public async Task A_named_policy_is_refused_without_a_signed_in_user()
+    {
+        await using var app = await TestApp.StartAsync(signedIn: false);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => app.Get<IPackageAppService>().CreateAsync(new CreatePackageDto { NameSpace = "x" }));
     }
 }
