@@ -51,13 +51,16 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
                 ? $"CREATE TABLE {Quote(table.Name)} ({string.Join(", ", fields.Select(f => $"{Quote(f.Code)} {SqlType(f)}{(f.Code == IdColumn ? " PRIMARY KEY" : "")}"))})"
                 : string.Concat(fields.Where(f => !existing.Contains(f.Code, StringComparer.OrdinalIgnoreCase))
                     .Select(f => $"ALTER TABLE {Quote(table.Name)} ADD COLUMN {Quote(f.Code)} {SqlType(f)};"));
-            if (sql.Length > 0) await ExecuteAsync(NewCommand(sql));
+            if (sql.Length == 0) return;
+            var command = NewCommand();
+            command.CommandText = sql;
+            await ExecuteAsync(command);
         }
 
         public async Task<IDictionary<string, object>> GetAsync(Guid tableId, string id, string[] fields = null)
         {
             var table = await GetTableAsync(tableId);
-            var command = NewCommand("");
+            var command = NewCommand();
             command.CommandText = $"SELECT {Select(table, fields)} FROM {Quote(table.Name)} WHERE {Quote(IdColumn)} = {Parameter(command, id)}";
             return (await ReadAsync(command)).FirstOrDefault();
         }
@@ -67,7 +70,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
         public async Task<IEnumerable<IDictionary<string, object>>> GetPagedListAsync(Guid tableId, Filter filter, int skipCount, int maxResultCount)
         {
             var table = await GetTableAsync(tableId);
-            var command = NewCommand("");
+            var command = NewCommand();
             var orders = filter?.Orders?.Select(o => Quote(table.Column(o.Name)) + (o.Desc ? " DESC" : "")).ToList();
             command.CommandText = $"SELECT {Select(table, filter?.Fields?.ToArray())} FROM {Quote(table.Name)}{Where(table, filter, command)}"
                 + (orders?.Count > 0 ? " ORDER BY " + string.Join(", ", orders) : "")
@@ -132,7 +135,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
         public async Task<int> DeleteByFilterAsync(Guid tableId, Filter filter)
         {
             var table = await GetTableAsync(tableId);
-            var command = NewCommand("");
+            var command = NewCommand();
             command.CommandText = $"DELETE FROM {Quote(table.Name)}{Where(table, filter, command)}";
             return await ExecuteAsync(command);
         }
@@ -195,7 +198,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
             var fields = LowCodeConsts.ExtendFields.Concat(await _dbContext.Fields.AsNoTracking()
                 .Where(f => f.TableId == tableId).OrderBy(f => f.SortIndex).ToListAsync()).ToList();
             var info = new TableInfo { Name = $"{nameSpace}_{table.Code}", Code = table.Code };
-            var command = NewCommand("");
+            var command = NewCommand();
             command.CommandText = $"SELECT name FROM pragma_table_info({Parameter(command, info.Name)})";
             var existing = (await ReadAsync(command)).Select(r => r["name"].ToString()).ToList();
             info.Columns = fields.Where(f => existing.Contains(f.Code, StringComparer.OrdinalIgnoreCase)).ToList();
@@ -211,7 +214,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
         private async Task<object> AggregateAsync(Guid tableId, string function, string field, Filter filter)
         {
             var table = await GetTableAsync(tableId);
-            var command = NewCommand("");
+            var command = NewCommand();
             command.CommandText = $"SELECT {function}({(field == null ? "*" : Quote(table.Column(field)))}) FROM {Quote(table.Name)}{Where(table, filter, command)}";
             var value = await command.ExecuteScalarAsync();
             return value is DBNull ? null : value;
@@ -221,7 +224,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
         {
             var row = data.ToDictionary(x => table.Column(x.Key), x => x.Value);
             if (string.IsNullOrEmpty(row.GetValueOrDefault(IdColumn)?.ToString())) row[IdColumn] = _guidGenerator.Create().ToString();
-            var command = NewCommand("");
+            var command = NewCommand();
             command.CommandText = $"INSERT INTO {Quote(table.Name)} ({string.Join(", ", row.Keys.Select(Quote))}) VALUES ({string.Join(", ", row.Values.Select(v => Parameter(command, v)))})";
             await ExecuteAsync(command);
             return Value(row[IdColumn]);
@@ -229,7 +232,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
 
         private async Task<int> UpdateAsync(TableInfo table, string id, IDictionary<string, object> data, Filter filter)
         {
-            var command = NewCommand("");
+            var command = NewCommand();
             var sets = data.Select(x => (Column: table.Column(x.Key), x.Value)).Where(x => x.Column != IdColumn)
                 .Select(x => $"{Quote(x.Column)} = {Parameter(command, x.Value)}").ToList();
             if (sets.Count == 0) return 0;
@@ -296,13 +299,11 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
             return parameter.ParameterName;
         }
 
-        private DbCommand NewCommand(string sql)
+        private DbCommand NewCommand()
         {
             var connection = _dbContext.Database.GetDbConnection();
             if (connection.State != ConnectionState.Open) connection.Open();
-            var command = connection.CreateCommand();
-            command.CommandText = sql;
-            return command;
+            return connection.CreateCommand();
         }
 
         private static Task<int> ExecuteAsync(DbCommand command) => command.ExecuteNonQueryAsync();

@@ -30,13 +30,14 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             // Check rules are stored as JSON.
-            var rules = new ValueComparer<List<Rule>>((a, b) => JsonSerializer.Serialize(a, (JsonSerializerOptions)null) == JsonSerializer.Serialize(b, (JsonSerializerOptions)null),
-                v => JsonSerializer.Serialize(v, (JsonSerializerOptions)null).GetHashCode(), v => JsonSerializer.Deserialize<List<Rule>>(JsonSerializer.Serialize(v, (JsonSerializerOptions)null), (JsonSerializerOptions)null));
-            modelBuilder.Entity<ApplyTable>().Property(x => x.Rules).HasConversion(
-                v => JsonSerializer.Serialize(v, (JsonSerializerOptions)null), s => JsonSerializer.Deserialize<List<Rule>>(s, (JsonSerializerOptions)null), rules);
-            modelBuilder.Entity<ApplyField>().Property(x => x.Rules).HasConversion(
-                v => JsonSerializer.Serialize(v, (JsonSerializerOptions)null), s => JsonSerializer.Deserialize<List<Rule>>(s, (JsonSerializerOptions)null), rules);
+            var rules = new ValueComparer<List<Rule>>((a, b) => ToJson(a) == ToJson(b), v => ToJson(v).GetHashCode(), v => ToRules(ToJson(v)));
+            modelBuilder.Entity<ApplyTable>().Property(x => x.Rules).HasConversion(v => ToJson(v), s => ToRules(s), rules);
+            modelBuilder.Entity<ApplyField>().Property(x => x.Rules).HasConversion(v => ToJson(v), s => ToRules(s), rules);
         }
+
+        private static string ToJson(List<Rule> rules) => JsonSerializer.Serialize(rules);
+
+        private static List<Rule> ToRules(string json) => JsonSerializer.Deserialize<List<Rule>>(json);
     }
 
     /// <summary>The data layer over SQLite: the connection string is ConnectionStrings:Default.</summary>

@@ -72,8 +72,6 @@ namespace Volo.Abp.Application.Dtos
 
     public class PagedResultDto<T>
     {
-        public PagedResultDto() { }
-
         public PagedResultDto(long totalCount, IReadOnlyList<T> items)
         {
             TotalCount = totalCount;

@@ -145,7 +145,6 @@ namespace Volo.Abp.Identity
     public class IdentityUserDto
     {
         public Guid Id { get; set; }
-        public string UserName { get; set; }
     }
 
     public interface IIdentityUserAppService
@@ -162,7 +161,7 @@ namespace Volo.Abp.Identity
 
         public Task<IdentityUserDto> FindByUsernameAsync(string userName) =>
             Task.FromResult(Guid.TryParse(_configuration[$"Identity:Users:{userName}"], out var id)
-                ? new IdentityUserDto { Id = id, UserName = userName }
+                ? new IdentityUserDto { Id = id }
                 : null);
     }
 }

@@ -16,8 +16,6 @@ public class BlobFileDto
     public string ProviderName { get; set; }
     public string ProviderKey { get; set; }
     public Guid? UserId { get; set; }
-    public long Size { get; set; }
-    public DateTime CreationTime { get; set; }
 }
 
 public class RawFileDto
@@ -61,7 +59,6 @@ public class BlobFileAppService : IBlobFileAppService, ITransientDependency
         {
             Id = Guid.NewGuid(), FileName = input.FileName, FilePath = (input.FolderPath ?? "") + input.FileName,
             ProviderName = input.ProviderName, ProviderKey = input.ProviderKey, UserId = input.UserId,
-            Size = bytes.Length, CreationTime = DateTime.Now,
         };
         Directory.CreateDirectory(_folder);
         await File.WriteAllBytesAsync(FileOf(dto.Id, "bin"), bytes);
