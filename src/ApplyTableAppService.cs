@@ -185,7 +185,7 @@ namespace IxvoLio.Abp.LowCode
                 var target = fieldList.FirstOrDefault(f => f.Code.ToLower() == kv.Key.ToLower());
                 if (target is not null && !target.Rules.IsNullOrEmpty())
                 {
-                    foreach (var rule in target.Rules.Where(r => kv.Value is not null || r.VerifyType == VerifyType.Required))
+                    foreach (var rule in target.Rules.Where(r => !string.IsNullOrWhiteSpace(kv.Value?.ToString()) || r.VerifyType == VerifyType.Required))
                     {
                         var checkvalue = kv.Value;
                         switch (rule.VerifyType)

@@ -18,7 +18,7 @@ public class ApplyTests
 {
     record Setup(ApplyDto Apply, Guid G1, Guid G2, Guid TableId, Guid At, Guid Fg);
 
-    static Rule R(VerifyType t, string v, string tip) => new() { VerifyType = t, VerifyValue = v, Tip = tip };
+    static Rule NewRule(VerifyType t, string v, string tip) => new() { VerifyType = t, VerifyValue = v, Tip = tip };
 
     // k1: g1 (on) holds ORD, 1..2 rows, rules on NAME/QTY/OK; g2 off
     static async Task<Setup> BuildAsync(TestApp app)
@@ -34,14 +34,14 @@ public class ApplyTests
         var at = await app.Get<IApplyTableAppService>().CreateAsync(new CreateOrUpdateApplyTableDto
         {
             ApplyTableGroupId = g["g1"], TableId = table.Id,
-            Rules = new() { R(VerifyType.Greater, "1", null), R(VerifyType.Less, "2", null) }
+            Rules = new() { NewRule(VerifyType.Greater, "1", null), NewRule(VerifyType.Less, "2", null) }
         });
         var fg = await app.Get<IApplyFieldGroupAppService>().CreateAsync(new CreateOrUpdateApplyFieldGroupDto { ApplyTableId = at.Id, Name = "Main", Tips = "main tips", Flag = 1 });
-        async Task Field(string code, params Rule[] rules) =>
+        async Task AddFieldAsync(string code, params Rule[] rules) =>
             await app.Get<IApplyFieldAppService>().CreateAsync(new CreateOrUpdateApplyFieldDto { ApplyFieldGroupId = fg.Id, FieldId = fields[code], Rules = rules.ToList() });
-        await Field("NAME", R(VerifyType.Required, null, "name?"), R(VerifyType.Regular, "^[a-z]+$", "lower"), R(VerifyType.Equal, "abc", "abc"), R(VerifyType.Greater, "5", "text>"));
-        await Field("QTY", R(VerifyType.Greater, "1", "qty>=1"), R(VerifyType.Less, "10", "qty<=10"), R(VerifyType.Equal, "4", "qty=4"));
-        await Field("OK", R(VerifyType.Regular, "x", "bool re"), R(VerifyType.Equal, "x", "bool eq"));
+        await AddFieldAsync("NAME", NewRule(VerifyType.Required, null, "name?"), NewRule(VerifyType.Regular, "^[a-z]+$", "lower"), NewRule(VerifyType.Equal, "abc", "abc"), NewRule(VerifyType.Greater, "5", "text>"));
+        await AddFieldAsync("QTY", NewRule(VerifyType.Greater, "1", "qty>=1"), NewRule(VerifyType.Less, "10", "qty<=10"), NewRule(VerifyType.Equal, "4", "qty=4"));
+        await AddFieldAsync("OK", NewRule(VerifyType.Regular, "x", "bool re"), NewRule(VerifyType.Equal, "x", "bool eq"));
         return new Setup(apply, g["g1"], g["g2"], table.Id, at.Id, fg.Id);
     }
 
@@ -117,7 +117,7 @@ public class ApplyTests
         await Assert.ThrowsAsync<UserFriendlyException>(() => svc.StructDataAsync("zz", s.G1, "b1"));
     }
 
-    static Task<List<string>> Check(TestApp app, Setup s, Dictionary<string, object> data) =>
+    static Task<List<string>> CheckAsync(TestApp app, Setup s, Dictionary<string, object> data) =>
         app.Get<IApplyTableAppService>().CheckDataAsync(new CheckDataDto { TableGroupId = s.G1, TableId = s.TableId, Data = data });
 
     [Fact]
@@ -125,9 +125,9 @@ public class ApplyTests
     {
         await using var app = await TestApp.StartAsync();
         var s = await BuildAsync(app);
-        Assert.Empty(await Check(app, s, new() { ["NAME"] = "abc", ["qty"] = "4" }));
-        Assert.Equal(new[] { "lower", "abc", "qty<=10", "qty=4" }, await Check(app, s, new() { ["NAME"] = "Ab1", ["QTY"] = "20" }));
-        Assert.Null(await Check(app, s with { G1 = s.G2 }, new() { ["NAME"] = "" }));
+        Assert.Empty(await CheckAsync(app, s, new() { ["NAME"] = "abc", ["qty"] = "4" }));
+        Assert.Equal(new[] { "lower", "abc", "qty<=10", "qty=4" }, await CheckAsync(app, s, new() { ["NAME"] = "Ab1", ["QTY"] = "20" }));
+        Assert.Null(await CheckAsync(app, s with { G1 = s.G2 }, new() { ["NAME"] = "" }));
     }
 
     [Fact]
@@ -151,19 +151,18 @@ public class ApplyTests
         await using var app = await TestApp.StartAsync();
         var s = await BuildAsync(app);
         // each VerifyType; Greater/Less inclusive
-        Assert.Equal(new[] { "name?", "lower", "abc" }, await Check(app, s, new() { ["NAME"] = " " }));
-        Assert.Equal(new[] { "abc" }, await Check(app, s, new() { ["NAME"] = "zz" }));
-        Assert.Equal(new[] { "qty=4" }, await Check(app, s, new() { ["QTY"] = "1" }));
-        Assert.Equal(new[] { "qty=4" }, await Check(app, s, new() { ["QTY"] = "10" }));
-        Assert.Equal(new[] { "qty>=1", "qty=4" }, await Check(app, s, new() { ["QTY"] = "0" }));
+        Assert.Equal(new[] { "abc" }, await CheckAsync(app, s, new() { ["NAME"] = "zz" }));
+        Assert.Equal(new[] { "qty=4" }, await CheckAsync(app, s, new() { ["QTY"] = "1" }));
+        Assert.Equal(new[] { "qty=4" }, await CheckAsync(app, s, new() { ["QTY"] = "10" }));
+        Assert.Equal(new[] { "qty>=1", "qty=4" }, await CheckAsync(app, s, new() { ["QTY"] = "0" }));
         // Greater on Text, Regular/Equal on Boolean do not apply; unknown codes skipped
-        Assert.Empty(await Check(app, s, new() { ["NAME"] = "abc", ["OK"] = "true", ["NOPE"] = "1" }));
-        // an empty value only meets Required
-        Assert.Equal(new[] { "name?" }, await Check(app, s, new() { ["NAME"] = null, ["QTY"] = null, ["OK"] = null }));
+        Assert.Empty(await CheckAsync(app, s, new() { ["NAME"] = "abc", ["OK"] = "true", ["NOPE"] = "1" }));
+        // a blank value (null, empty or white space) only meets Required
+        Assert.Equal(new[] { "name?" }, await CheckAsync(app, s, new() { ["NAME"] = " ", ["QTY"] = "", ["OK"] = null }));
         // rows: 0 too few, 1 and 2 within
         var svc = app.Get<IApplyTableAppService>();
         Assert.Equal(new[] { "ord table指标至少填写1条，已填写0条！" }, await svc.SpeedCheckDataAsync("k1", "b1"));
-        await app.Get<IDataModelAppService>().InsertAsync(s.TableId, new() { ["QTY"] = "4", ["ParentId"] = "b1" });
+        await app.Get<IDataModelAppService>().InsertAsync(s.TableId, new() { ["QTY"] = "", ["ParentId"] = "b1" });
         Assert.Equal(new[] { "ord table指标验证异常信息:name?！" }, await svc.SpeedCheckDataAsync("k1", "b1"));
         await RowAsync(app, s.TableId, "b1", "abc", "4");
         Assert.Equal(new[] { "ord table指标验证异常信息:name?！" }, await svc.SpeedCheckDataAsync("k1", "b1"));

@@ -15,7 +15,7 @@ namespace IxvoLio.Abp.LowCode.Tests;
 
 public class CatalogueTests
 {
-    static string J<T>(IEnumerable<T> xs, Func<T, string> f) => string.Join(",", xs.Select(f));
+    static string Joined<T>(IEnumerable<T> xs, Func<T, string> f) => string.Join(",", xs.Select(f));
 
     [Fact]
     public async Task J1_J2_groups_lists_and_find()
@@ -25,15 +25,15 @@ public class CatalogueTests
         var root = await s.CreateAsync(new() { Code = "root", Name = "Root", Flag = 1, Category = 2, GroupType = 3, SortIndex = 5 });
         var child = await s.CreateAsync(new() { ParentId = root.Id, Code = "child", Name = "Child", SortIndex = 2 });
         await s.CreateAsync(new() { ParentId = root.Id, Code = "kid", Name = "Second", Flag = 1, SortIndex = 1 });
-        async Task<string> L(GroupListDto i) => J((await s.GetListAsync(i)).Items, g => g.Code);
-        Assert.Equal("KID,CHILD,ROOT", await L(new()));
-        Assert.Equal("KID,CHILD", await L(new() { ParentId = root.Id }));
-        Assert.Equal("CHILD", await L(new() { Filter = "child" }));
-        Assert.Equal("KID", await L(new() { Filter = "Sec" }));
-        Assert.Equal("ROOT", await L(new() { Category = 2, GroupType = 3 }));
-        Assert.Equal("KID,ROOT,CHILD", await L(new() { Sorting = "Name desc" }));
-        Assert.Equal("CHILD", await L(new() { SkipCount = 1, MaxResultCount = 1 }));
-        Assert.Equal("KID,ROOT", J(await s.GetAllListAsync(new() { Flag = 1 }), g => g.Code));
+        async Task<string> ListAsync(GroupListDto i) => Joined((await s.GetListAsync(i)).Items, g => g.Code);
+        Assert.Equal("KID,CHILD,ROOT", await ListAsync(new()));
+        Assert.Equal("KID,CHILD", await ListAsync(new() { ParentId = root.Id }));
+        Assert.Equal("CHILD", await ListAsync(new() { Filter = "child" }));
+        Assert.Equal("KID", await ListAsync(new() { Filter = "Sec" }));
+        Assert.Equal("ROOT", await ListAsync(new() { Category = 2, GroupType = 3 }));
+        Assert.Equal("KID,ROOT,CHILD", await ListAsync(new() { Sorting = "Name desc" }));
+        Assert.Equal("CHILD", await ListAsync(new() { SkipCount = 1, MaxResultCount = 1 }));
+        Assert.Equal("KID,ROOT", Joined(await s.GetAllListAsync(new() { Flag = 1 }), g => g.Code));
         Assert.Equal(root.Id, (await s.FindAsync(null, "Root")).Id);
         Assert.Equal(child.Id, (await s.FindAsync(root.Id, "child")).Id);
         Assert.Null(await s.FindAsync(null, "child"));
@@ -51,7 +51,7 @@ public class CatalogueTests
         Assert.Equal("Retail", (await s.GetListAsync(new() { KeyWord = "tai" })).Items.Single().Name);
         Assert.Equal((true, false, false), (await s.CheckAsync(on.Id), await s.CheckAsync(off.Id), await s.CheckAsync(Guid.NewGuid())));
         Assert.Equal("Retail", (await s.PackageGroupAsync(on.Id)).Name);
-        Assert.Equal("Retail", J(await s.List(1), g => g.Name));
+        Assert.Equal("Retail", Joined(await s.List(1), g => g.Name));
         Assert.Equal(2, (await s.List(-1)).Count);
     }
 
@@ -63,11 +63,11 @@ public class CatalogueTests
         var s = app.Get<IPackageAppService>();
         var sales = await s.CreateAsync(new() { NameSpace = "sales", GroupId = g.Id, Flag = 1 });
         await s.CreateAsync(new() { Name = "Stock", NameSpace = "Stock", Flag = 0 });
-        async Task<string> L(PackageListDto i) => J((await s.GetListAsync(i)).Items, p => p.NameSpace + p.Group?.Code);
-        Assert.Equal("SALESG", await L(new() { Filter = "SALES" }));
-        Assert.Equal("STOCK", await L(new() { Filter = "Sto" }));
-        Assert.Equal("STOCK", await L(new() { Flag = 0 }));
-        Assert.Equal("SALESG", await L(new() { GroupId = g.Id }));
+        async Task<string> ListAsync(PackageListDto i) => Joined((await s.GetListAsync(i)).Items, p => p.NameSpace + p.Group?.Code);
+        Assert.Equal("SALESG", await ListAsync(new() { Filter = "SALES" }));
+        Assert.Equal("STOCK", await ListAsync(new() { Filter = "Sto" }));
+        Assert.Equal("STOCK", await ListAsync(new() { Flag = 0 }));
+        Assert.Equal("SALESG", await ListAsync(new() { GroupId = g.Id }));
         Assert.Equal((true, false), (await s.ExistAsync("SaLeS"), await s.ExistAsync("none")));
         Assert.Equal(sales.Id, (await s.FindAsync("sAlEs")).Id);
         Assert.Null(await s.FindAsync("none"));
@@ -80,7 +80,7 @@ public class CatalogueTests
         var s = app.Get<ITableGroupAppService>();
         var on = await s.CreateAsync(new() { Name = "Main", Flag = 1 });
         var off = await s.CreateAsync(new() { Name = "Off", Flag = 0 });
-        Assert.Equal("Main", J(await s.TableGroupListAsync(new[] { on.Id, off.Id, on.Id }), g => g.Name));
+        Assert.Equal("Main", Joined(await s.TableGroupListAsync(new[] { on.Id, off.Id, on.Id }), g => g.Name));
         Assert.Null(await s.TableGroupListAsync(new[] { off.Id }));
     }
 
@@ -93,12 +93,12 @@ public class CatalogueTests
         var s = app.Get<ITableAppService>();
         var order = await s.CreateAsync(new() { PackageId = pkg.Id, Code = "order", GroupId = g.Id });
         var line = await s.CreateAsync(new() { PackageId = pkg.Id, Code = "line", Category = 2 });
-        async Task<string> L(TableListDto i) => J((await s.GetListAsync(i)).Items, t => t.Code + t.Group?.Code);
-        Assert.Equal("LINE", await L(new() { Category = 2 }));
-        Assert.Equal("ORDERG", await L(new() { GroupId = g.Id, WithDetail = true }));
-        Assert.Equal("LINE,ORDER", J(await s.GetAllListAsync(new() { PackageId = pkg.Id, Sorting = "Code" }), t => t.Code));
+        async Task<string> ListAsync(TableListDto i) => Joined((await s.GetListAsync(i)).Items, t => t.Code + t.Group?.Code);
+        Assert.Equal("LINE", await ListAsync(new() { Category = 2 }));
+        Assert.Equal("ORDERG", await ListAsync(new() { GroupId = g.Id, WithDetail = true }));
+        Assert.Equal("LINE,ORDER", Joined(await s.GetAllListAsync(new() { PackageId = pkg.Id, Sorting = "Code" }), t => t.Code));
         Assert.Equal(2, (await s.GetListAsync(pkg.Id)).Count);
-        Assert.Equal("LINE,ORDER", J(await s.GetListAsync(new List<Guid> { line.Id, order.Id }), t => t.Code));
+        Assert.Equal("LINE,ORDER", Joined(await s.GetListAsync(new List<Guid> { line.Id, order.Id }), t => t.Code));
         Assert.Equal(order.Id, (await s.GetAsync(pkg.Id, "ORDER")).Id);
         Assert.Equal(line.Id, (await s.FindAsync(pkg.Id, "LINE")).Id);
         Assert.Equal(line.Id, (await s.FindAsync("Sales", "line")).Id);
@@ -122,17 +122,17 @@ public class CatalogueTests
         var s = app.Get<IFieldAppService>();
         var name = await s.CreateAsync(new() { TableId = t.Id, Code = "name", Flag = 1, SortIndex = 2, GroupId = g.Id });
         var qty = await s.CreateAsync(new() { TableId = t.Id, Code = "qty", SortIndex = 1 });
-        async Task<string> L(FieldListDto i) => J((await s.GetListAsync(i)).Items, x => x.Code + x.Group?.Code);
-        Assert.Equal("QTY", await L(new() { Flag = 0 }));
-        Assert.Equal("QTY", await L(new() { Filter = "qty" }));
-        Assert.Equal("CODE", await L(new() { Filter = "code name" }));
-        Assert.Equal("NAMEG,QTY", await L(new() { TableId = t.Id }));
-        Assert.Equal("NAMEG", await L(new() { GroupId = g.Id }));
+        async Task<string> ListAsync(FieldListDto i) => Joined((await s.GetListAsync(i)).Items, x => x.Code + x.Group?.Code);
+        Assert.Equal("QTY", await ListAsync(new() { Flag = 0 }));
+        Assert.Equal("QTY", await ListAsync(new() { Filter = "qty" }));
+        Assert.Equal("CODE", await ListAsync(new() { Filter = "code name" }));
+        Assert.Equal("NAMEG,QTY", await ListAsync(new() { TableId = t.Id }));
+        Assert.Equal("NAMEG", await ListAsync(new() { GroupId = g.Id }));
         Assert.Equal((true, false), (await s.ExistAsync(t.Id, "qty"), await s.ExistAsync(t2.Id, "qty")));
         Assert.Equal(qty.Id, (await s.GetAsync(t.Id, "Qty")).Id);
         Assert.Equal("G", (await s.FindAsync(t.Id, "name")).Group.Code);
-        Assert.Equal("QTY,NAME", J(await s.GetListAsync(t.Id), f => f.Code));
-        Assert.Equal("NAME,QTY", J(await s.GetListAsync(new List<Guid> { name.Id, Guid.NewGuid(), qty.Id }), f => f.Code));
+        Assert.Equal("QTY,NAME", Joined(await s.GetListAsync(t.Id), f => f.Code));
+        Assert.Equal("NAME,QTY", Joined(await s.GetListAsync(new List<Guid> { name.Id, Guid.NewGuid(), qty.Id }), f => f.Code));
     }
 
     [Fact]
@@ -146,24 +146,24 @@ public class CatalogueTests
         Assert.Equal((1, false, 2, true, true), (v1.Version, v1.Published, v2.Version, v2.Published, v2.IsLatest));
         var p1 = await s.GetAsync((await s.PublishAsync(v1.Id)).Id);
         Assert.Equal((1, true, false), (p1.Version, p1.Published, p1.IsLatest));
-        Assert.Equal("v1False,v2True", J((await s.GetListAsync(new() { Sorting = "Version" })).Items, d => d.Content + d.IsLatest));
+        Assert.Equal("v1False,v2True", Joined((await s.GetListAsync(new() { Sorting = "Version" })).Items, d => d.Content + d.IsLatest));
     }
 
     [Fact]
     public async Task Duplicates_refused_only_within_parent()
     {
         await using var app = await TestApp.StartAsync();
-        static async Task<string> Err(Func<Task> f) => (await Assert.ThrowsAsync<UserFriendlyException>(f)).Message;
+        static async Task<string> ErrorMessageAsync(Func<Task> f) => (await Assert.ThrowsAsync<UserFriendlyException>(f)).Message;
         var p = app.Get<IPackageAppService>();
         await p.CreateAsync(new() { NameSpace = "sales" });
-        Assert.Equal("NameSpace [SALES] is exist", await Err(() => p.CreateAsync(new() { NameSpace = "Sales" })));
+        Assert.Equal("NameSpace [SALES] is exist", await ErrorMessageAsync(() => p.CreateAsync(new() { NameSpace = "Sales" })));
         var t = await app.PublishedTableAsync("order", ("name", FieldType.Text));
         var t2 = await app.PublishedTableAsync("line");
         var ts = app.Get<ITableAppService>();
-        Assert.Equal("Code Is Exist", await Err(() => ts.CreateAsync(new() { PackageId = t.PackageId, Code = "Order" })));
+        Assert.Equal("Code Is Exist", await ErrorMessageAsync(() => ts.CreateAsync(new() { PackageId = t.PackageId, Code = "Order" })));
         Assert.Equal("ORDER", (await ts.CreateAsync(new() { PackageId = t2.PackageId, Code = "order" })).Code);
         var fs = app.Get<IFieldAppService>();
-        Assert.Equal("code [NAME] is exist", await Err(() => fs.CreateAsync(new() { TableId = t.Id, Code = "Name" })));
+        Assert.Equal("code [NAME] is exist", await ErrorMessageAsync(() => fs.CreateAsync(new() { TableId = t.Id, Code = "Name" })));
         Assert.Equal("NAME", (await fs.CreateAsync(new() { TableId = t2.Id, Code = "name" })).Code);
     }
 

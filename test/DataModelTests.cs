@@ -72,7 +72,7 @@ public class DataModelTests
         var (t, s) = await OrdersAsync(app);
         Assert.Equal(1, await s.DeleteAsync(t, "r1"));
         Assert.Equal(1, await s.DeleteByParentIdAsync(t, "b2"));
-        Assert.Equal(1, await s.DeleteByFilterAsync(t, Where("QTY", "5", Operation.GreaterOrEqual)));
+        Assert.Equal(1, await s.DeleteByFilterAsync(t, Where("QTY", "5")));
         Assert.Equal(0, await s.GetCountAsync(t));
     }
 
@@ -82,12 +82,11 @@ public class DataModelTests
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
         Assert.Equal(new[] { "NAME", "QTY" }, (await s.GetAsync(t, "r2", new[] { "name", "qty" })).Keys);
-        var f = Where("qty", "4", Operation.Greater, "name");
-        f.Query.Conjunction = Conjunction.Or;
-        f.Query.Fields.Add(new QueryFieldDto { Name = "NAME", Operation = Operation.Contains, Value = "pp" });
+        var f = Where("ParentId", "b1", Operation.Equal, "name");
         f.Orders = new() { new FieldOrderDto { Name = "qty", Desc = true } };
-        Assert.Equal(new[] { "plum", "pear", "apple" }, (await s.GetListAsync(t, f)).Select(r => r["NAME"]));
-        Assert.Equal(2, await s.GetCountAsync(t, Where("ParentId", "b1")));
+        Assert.Equal(new[] { "pear", "apple" }, (await s.GetListAsync(t, f)).Select(r => r["NAME"]));
+        f.Query.Fields.Add(new QueryFieldDto { Name = "QTY", Operation = Operation.Equal, Value = "3" });
+        Assert.Equal(1, await s.GetCountAsync(t, f));
         var page = await s.GetPagedListAsync(t, new FilterDto { Orders = new() { new FieldOrderDto { Name = "NAME" } } }, 1, 1);
         Assert.Equal((3L, "pear"), (page.TotalCount, page.Items.Single()["NAME"]));
     }
@@ -109,15 +108,15 @@ public class DataModelTests
         var r = await s.GetStandardAsync(t, "r1");
         Assert.Equal(("2024-01-05", "2024/01/05", "apple"), (r["DAY"].Original, r["DAY"].Standard, r["NAME"].Standard));
         Assert.Equal(new object[] { "2024/01/05", "2024/02/10" }, (await s.GetStandardListAsync(t, Where("ParentId", "b1"))).Select(r => r["DAY"].Standard));
-        var page = await s.GetStandardPagedListAsync(t, Where("QTY", "7", Operation.Less, "DAY"), 1, 5);
+        var page = await s.GetStandardPagedListAsync(t, Where("QTY", "7", Operation.NotEqual, "DAY"), 1, 5);
         Assert.Equal((2L, "2024/02/10"), (page.TotalCount, page.Items.Single()["DAY"].Standard));
         var day = new ConvertDataModelByFieldIdDto { FieldId = (await app.Get<IFieldAppService>().GetAsync(t, "DAY")).Id, Data = "2024-07-08" };
         Assert.Equal("2024/07/08", (await s.ConvertDataModelAsync(day)).Standard);
         var field = new FieldDto { Id = Guid.NewGuid(), FieldType = FieldType.StandardDate, Format = "dd.MM.yyyy" };
-        Task<StandardDataModelDto> Convert() => s.ConvertDataModelAsync(new ConvertDataModelDto { Field = field, Data = "2024-07-08" });
-        Assert.Equal("08.07.2024", (await Convert()).Standard);
+        Task<StandardDataModelDto> ConvertAsync() => s.ConvertDataModelAsync(new ConvertDataModelDto { Field = field, Data = "2024-07-08" });
+        Assert.Equal("08.07.2024", (await ConvertAsync()).Standard);
         field.Format = "yyyy"; // cached
-        Assert.Equal("08.07.2024", (await Convert()).Standard);
+        Assert.Equal("08.07.2024", (await ConvertAsync()).Standard);
     }
 
     [Fact]
@@ -125,8 +124,8 @@ public class DataModelTests
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
-        Task<bool> Unique(string data, string exclude = null) => s.VerifyUniqueAsync(new VerifyUniqueDto { TableId = t, FieldCode = "name", Data = data, ExcludeData = exclude });
-        Assert.Equal((false, true, true), (await Unique("plum"), await Unique("plum", "r3"), await Unique("kiwi")));
+        Task<bool> UniqueAsync(string data, string exclude = null) => s.VerifyUniqueAsync(new VerifyUniqueDto { TableId = t, FieldCode = "name", Data = data, ExcludeData = exclude });
+        Assert.Equal((false, true, true), (await UniqueAsync("plum"), await UniqueAsync("plum", "r3"), await UniqueAsync("kiwi")));
     }
 
     static byte[] Xlsx(params string[][] rows)
@@ -157,6 +156,20 @@ public class DataModelTests
         Assert.IsType<DataModelImportStartEto>(app.Events[^2]);
         Assert.Equal("更新", (await SheetAsync(app, ((DataModelImportCompleteEto)app.Events[^1]).Output, 1))[2, 4].Value);
         Assert.Equal(("plum2", 4L), ((await s.GetAsync(t, "r3"))["NAME"], await s.GetCountAsync(t)));
+        // an .xls upload; a TRUE cell reads back as a bool
+        var flags = (await app.PublishedTableAsync("flag", ("NAME", FieldType.Text), ("PAID", FieldType.Boolean))).Id;
+        var xls = new NPOI.HSSF.UserModel.HSSFWorkbook();
+        var sheet = xls.CreateSheet("in");
+        sheet.CreateRow(0).CreateCell(0).SetCellValue("NAME");
+        sheet.GetRow(0).CreateCell(1).SetCellValue("PAID");
+        sheet.CreateRow(1).CreateCell(0).SetCellValue("kiwi");
+        sheet.GetRow(1).CreateCell(1).SetCellValue(true);
+        var xlsBytes = new MemoryStream();
+        xls.Write(xlsBytes);
+        await s.ImportAsync(new DataModelImportDto { TableId = flags, File = new RemoteStreamContent(new MemoryStream(xlsBytes.ToArray()), "in.xls") });
+        Assert.Equal("新增", (await SheetAsync(app, ((DataModelImportCompleteEto)app.Events.Last()).Output, 1))[1, 2].Value);
+        var imported = Assert.Single(await s.GetListAsync(flags));
+        Assert.Equal(("kiwi", true), (imported["NAME"], imported["PAID"]));
     }
 
     [Fact]
@@ -172,7 +185,7 @@ public class DataModelTests
         c = await SheetAsync(app, ((DataModelExportCompleteEto)app.Events.Last()).Output);
         Assert.Equal(("NAME name", "Day", "plum"), (c[0, 0].Value, c[0, 3].Value, c[3, 0].Value));
         var tpl = await PutAsync(app, "t.xlsx", Xlsx(new[] { "Name", "Day" }, new[] { "&=Data.NAME", "&=Data.DAY" }));
-        await s.ExportAsync(new DataModelExportByTemplateDto { TableId = t, TemplateBlobId = tpl.Id, Filter = Where("QTY", "3", Operation.Greater) });
+        await s.ExportAsync(new DataModelExportByTemplateDto { TableId = t, TemplateBlobId = tpl.Id, Filter = Where("QTY", "3", Operation.NotEqual) });
         done = (DataModelExportCompleteEto)app.Events.Last();
         Assert.True(done.Success);
         c = await SheetAsync(app, done.Output);

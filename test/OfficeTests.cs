@@ -21,7 +21,7 @@ namespace IxvoLio.Abp.LowCode.Tests;
 public class OfficeTests
 {
     static IXLWorksheet Sheet(Stream s) => new XLWorkbook(s).Worksheet(1);
-    static W.Paragraph P(params string[] fields) => new W.Paragraph(fields.Select(f => new W.SimpleField { Instruction = $" MERGEFIELD \"{f}\" " }));
+    static W.Paragraph MergeParagraph(params string[] fields) => new W.Paragraph(fields.Select(f => new W.SimpleField { Instruction = $" MERGEFIELD \"{f}\" " }));
 
     static byte[] Docx(params OpenXmlElement[] body)
     {
@@ -67,14 +67,14 @@ public class OfficeTests
         await app.Get<ITableAppService>().PublishAsync(head.Id);
         var data = app.Get<IDataModelAppService>();
         await data.InsertAsync(head.Id, new() { ["TITLE"] = "Alpha", ["AMOUNT"] = "3.14159", ["SIGNED"] = "2023-05-01", ["ParentId"] = "b1" });
-        await data.InsertAsync(line.Id, new() { ["ITEM"] = "Bolt", ["OK"] = "true", ["ParentId"] = "b1" });
+        await data.InsertAsync(line.Id, new() { ["ITEM"] = "Bolt", ["OK"] = "1", ["ParentId"] = "b1" });
         await data.InsertAsync(line.Id, new() { ["ITEM"] = "Nut", ["OK"] = "false", ["ParentId"] = "b1" });
         await data.InsertAsync(line.Id, new() { ["ITEM"] = "Washer", ["OK"] = "true", ["ParentId"] = "b2" });
         var group = (await ApplyAsync(app, "k1", 1)).ApplyTableGroups[0].Id;
         foreach (var t in new[] { head.Id, line.Id })
             await app.Get<IApplyTableAppService>().CreateAsync(new CreateOrUpdateApplyTableDto { ApplyTableGroupId = group, TableId = t });
-        var docx = Docx(P("Title"), P("Amount"), P("Signed"), new W.Table(new W.TableRow(
-            new W.TableCell(P("TableStart:Lines", "item name")), new W.TableCell(P("ok name", "TableEnd:Lines")))));
+        var docx = Docx(MergeParagraph("Title"), MergeParagraph("Amount"), MergeParagraph("Signed"), new W.Table(new W.TableRow(
+            new W.TableCell(MergeParagraph("TableStart:Lines", "item name")), new W.TableCell(MergeParagraph("ok name", "TableEnd:Lines")))));
 
         var pdf = await app.Get<IOfficeAppService>().DownLoadTemplateAsync(new DownLoadTemplateDto { ProviderKey = "k1", WordTemplateBytes = docx, BussinessValue = "b1" });
         var ms = new MemoryStream();
@@ -94,7 +94,7 @@ public class OfficeTests
         await app.Get<IApplyTableAppService>().CreateAsync(new CreateOrUpdateApplyTableDto { ApplyTableGroupId = ok.ApplyTableGroups[0].Id, TableId = table.Id });
         await ApplyAsync(app, "off", 0);
         await ApplyAsync(app, "empty", 1);
-        var docx = Docx(P("item name"));
+        var docx = Docx(MergeParagraph("item name"));
         Assert.Null(await office.ExportTableAsync(Guid.NewGuid()));
         Assert.Null(await office.ExportFieldAsync(Guid.NewGuid()));
         Assert.NotNull(await office.DownLoadTemplateAsync(new DownLoadTemplateDto { ProviderKey = "k1", WordTemplateBytes = docx, BussinessValue = "b1" }));

@@ -31,18 +31,12 @@ namespace IxvoLio.Abp.LowCode.Enums
 
     public enum Conjunction
     {
-        And,
-        Or
+        And
     }
 
     public enum Operation
     {
         Equal,
-        NotEqual,
-        Greater,
-        GreaterOrEqual,
-        Less,
-        LessOrEqual,
-        Contains
+        NotEqual
     }
 }

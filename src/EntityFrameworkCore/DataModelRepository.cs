@@ -62,7 +62,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
             var table = await GetTableAsync(tableId);
             var command = NewCommand();
             command.CommandText = $"SELECT {Select(table, fields)} FROM {Quote(table.Name)} WHERE {Quote(IdColumn)} = {Parameter(command, id)}";
-            return (await ReadAsync(command)).FirstOrDefault();
+            return (await ReadAsync(command, table)).FirstOrDefault();
         }
 
         public Task<IEnumerable<IDictionary<string, object>>> GetListAsync(Guid tableId, Filter filter) => GetPagedListAsync(tableId, filter, 0, -1);
@@ -75,7 +75,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
             command.CommandText = $"SELECT {Select(table, filter?.Fields?.ToArray())} FROM {Quote(table.Name)}{Where(table, filter, command)}"
                 + (orders?.Count > 0 ? " ORDER BY " + string.Join(", ", orders) : "")
                 + $" LIMIT {Parameter(command, maxResultCount)} OFFSET {Parameter(command, skipCount)}";
-            return await ReadAsync(command);
+            return await ReadAsync(command, table);
         }
 
         public async Task<long> GetCountAsync(Guid tableId, Filter filter) => Convert.ToInt64(await AggregateAsync(tableId, "COUNT", null, filter));
@@ -245,19 +245,9 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
 
         private static string Where(TableInfo table, Filter filter, DbCommand command)
         {
-            var conditions = filter?.Query?.Fields?.Select(f => f.Operation switch
-            {
-                Operation.NotEqual => $"{Quote(table.Column(f.Name))} <> {Parameter(command, f.Value)}",
-                Operation.Greater => $"{Quote(table.Column(f.Name))} > {Parameter(command, f.Value)}",
-                Operation.GreaterOrEqual => $"{Quote(table.Column(f.Name))} >= {Parameter(command, f.Value)}",
-                Operation.Less => $"{Quote(table.Column(f.Name))} < {Parameter(command, f.Value)}",
-                Operation.LessOrEqual => $"{Quote(table.Column(f.Name))} <= {Parameter(command, f.Value)}",
-                Operation.Contains => $"{Quote(table.Column(f.Name))} LIKE {Parameter(command, "%" + f.Value + "%")}",
-                _ => $"{Quote(table.Column(f.Name))} = {Parameter(command, f.Value)}"
-            }).ToList();
-            return conditions?.Count > 0
-                ? " WHERE " + string.Join(filter.Query.Conjunction == Conjunction.Or ? " OR " : " AND ", conditions)
-                : "";
+            var conditions = filter?.Query?.Fields?
+                .Select(f => $"{Quote(table.Column(f.Name))} {(f.Operation == Operation.NotEqual ? "<>" : "=")} {Parameter(command, f.Value)}").ToList();
+            return conditions?.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : "";
         }
 
         private static Filter Equal(string name, string value) => new()
@@ -308,14 +298,21 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
 
         private static Task<int> ExecuteAsync(DbCommand command) => command.ExecuteNonQueryAsync();
 
-        private static async Task<List<IDictionary<string, object>>> ReadAsync(DbCommand command)
+        private static async Task<List<IDictionary<string, object>>> ReadAsync(DbCommand command, TableInfo table = null)
         {
             var rows = new List<IDictionary<string, object>>();
             await using var reader = await command.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
                 var row = new Dictionary<string, object>();
-                for (var i = 0; i < reader.FieldCount; i++) row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                for (var i = 0; i < reader.FieldCount; i++)
+                {
+                    var value = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                    // A Boolean field's INTEGER column (1/0, or text true/false) reads back as a bool, as a bit column does.
+                    if (table?.Columns.Any(c => c.Code == reader.GetName(i) && c.FieldType == FieldType.Boolean) == true)
+                        value = value switch { long number => number != 0, string text when bool.TryParse(text, out var flag) => flag, _ => value };
+                    row[reader.GetName(i)] = value;
+                }
                 rows.Add(row);
             }
             return rows;

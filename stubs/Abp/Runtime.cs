@@ -124,10 +124,9 @@ namespace Volo.Abp.Users
     {
         bool IsAuthenticated { get; }
         Guid? Id { get; }
-        string UserName { get; }
     }
 
-    /// <summary>Sign-in is not rebuilt: the signed-in user is the one the settings name (CurrentUser:Id, CurrentUser:UserName).</summary>
+    /// <summary>Sign-in is not rebuilt: the signed-in user is the one the settings name (CurrentUser:Id).</summary>
     public class CurrentUser : ICurrentUser, ITransientDependency
     {
         private readonly IConfiguration _configuration;
@@ -136,7 +135,6 @@ namespace Volo.Abp.Users
 
         public bool IsAuthenticated => Id.HasValue;
         public Guid? Id => Guid.TryParse(_configuration["CurrentUser:Id"], out var id) ? id : null;
-        public string UserName => _configuration["CurrentUser:UserName"];
     }
 }
 

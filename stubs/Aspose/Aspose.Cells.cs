@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Cells (paid, not used): the members this module calls, over ClosedXML.
+// Stand-in for Aspose.Cells (paid, not used): the members this module calls, over ClosedXML (.xls read through NPOI).
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
 
 namespace Aspose.Cells;
 
@@ -19,7 +21,35 @@ public class Workbook
 {
     internal readonly XLWorkbook Book;
     public Workbook() { Book = new XLWorkbook(); Book.AddWorksheet("Sheet1"); }
-    public Workbook(Stream stream) { Book = new XLWorkbook(stream); }
+    public Workbook(Stream stream)
+    {
+        var bytes = new MemoryStream();
+        stream.CopyTo(bytes);
+        bytes.Position = 0;
+        // A BIFF (.xls) workbook is an OLE2 compound file; its cell values are copied into a new workbook.
+        Book = bytes.GetBuffer().Take(4).SequenceEqual(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 })
+            ? FromXls(new HSSFWorkbook(bytes))
+            : new XLWorkbook(bytes);
+    }
+
+    private static XLWorkbook FromXls(HSSFWorkbook xls)
+    {
+        var book = new XLWorkbook();
+        for (int s = 0; s < xls.NumberOfSheets; s++)
+        {
+            var ws = book.AddWorksheet(xls.GetSheetAt(s).SheetName);
+            foreach (IRow row in xls.GetSheetAt(s))
+                foreach (ICell cell in row)
+                    Cell.Set(ws.Cell(row.RowNum + 1, cell.ColumnIndex + 1), (cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType) switch
+                    {
+                        CellType.Numeric => DateUtil.IsCellDateFormatted(cell) ? cell.DateCellValue : cell.NumericCellValue,
+                        CellType.String => cell.StringCellValue, CellType.Boolean => cell.BooleanCellValue,
+                        CellType.Error => FormulaError.ForInt(cell.ErrorCellValue).String, _ => null,
+                    });
+        }
+        return book;
+    }
+
     public WorksheetCollection Worksheets => new WorksheetCollection(Book);
     public void Save(Stream stream, SaveFormat saveFormat) => Book.SaveAs(stream);
     public void Save(Stream stream, OoxmlSaveOptions options) => Book.SaveAs(stream);
