@@ -218,9 +218,9 @@ namespace IxvoLio.Abp.LowCode
                             case VerifyType.Greater: //大于等于
                                 if (target.FieldType == Enums.FieldType.Int)
                                 {
-                                    var lastDataValue = long.Parse(checkvalue.ToString());
+                                    var parsed = long.TryParse(checkvalue.ToString(), out var lastDataValue);
                                     var verifyValue = long.Parse(rule.VerifyValue);
-                                    if (lastDataValue < verifyValue)
+                                    if (!parsed || lastDataValue < verifyValue)
                                     {
                                         checkResult.Add(rule.Tip);
                                     }
@@ -229,9 +229,9 @@ namespace IxvoLio.Abp.LowCode
                             case VerifyType.Less:  //小于等于
                                 if (target.FieldType == Enums.FieldType.Int)
                                 {
-                                    var lastDataValue = long.Parse(checkvalue.ToString());
+                                    var parsed = long.TryParse(checkvalue.ToString(), out var lastDataValue);
                                     var verifyValue = long.Parse(rule.VerifyValue);
-                                    if (lastDataValue > verifyValue)
+                                    if (!parsed || lastDataValue > verifyValue)
                                     {
                                         checkResult.Add(rule.Tip);
                                     }

@@ -267,8 +267,8 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
         }
 
         if (input.File.FileName != null &&
-            (input.File.FileName.ToLower().LastIndexOf(".xlsx", System.StringComparison.Ordinal) > 0
-             || input.File.FileName.ToLower().LastIndexOf(".xls", System.StringComparison.Ordinal) > 0))
+            (input.File.FileName.ToLower().EndsWith(".xlsx", System.StringComparison.Ordinal)
+             || input.File.FileName.ToLower().EndsWith(".xls", System.StringComparison.Ordinal)))
         {
             var blob = await _blobFileAppService.UploadFileAsync(new UploadStreamInputDto()
             {
@@ -305,8 +305,8 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
             return;
         }
 
-        if (blob.Info.FilePath.ToLower().LastIndexOf(".xlsx", System.StringComparison.Ordinal) > 0
-            || blob.Info.FilePath.ToLower().LastIndexOf(".xls", System.StringComparison.Ordinal) > 0)
+        if (blob.Info.FilePath.ToLower().EndsWith(".xlsx", System.StringComparison.Ordinal)
+            || blob.Info.FilePath.ToLower().EndsWith(".xls", System.StringComparison.Ordinal))
         {
             await _backgroundJobManager.EnqueueAsync(ObjectMapper.Map<DataModelImportByBlobDto, DataModelImportArgs>(input));
         }

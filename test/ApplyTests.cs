@@ -157,8 +157,9 @@ public class ApplyTests
         Assert.Equal(new[] { "qty>=1", "qty=4" }, await CheckAsync(app, s, new() { ["QTY"] = "0" }));
         // Greater on Text, Regular/Equal on Boolean do not apply; unknown codes skipped
         Assert.Empty(await CheckAsync(app, s, new() { ["NAME"] = "abc", ["OK"] = "true", ["NOPE"] = "1" }));
-        // a blank value (null, empty or white space) only meets Required
-        Assert.Equal(new[] { "name?" }, await CheckAsync(app, s, new() { ["NAME"] = " ", ["QTY"] = "", ["OK"] = null }));
+        // a blank value (null, empty or white space) only meets Required; a non-number meets no bound
+        Assert.Equal(new[] { "name?" }, await CheckAsync(app, s, new() { ["NAME"] = null, ["QTY"] = " ", ["OK"] = "" }));
+        Assert.Equal(new[] { "qty>=1", "qty<=10", "qty=4" }, await CheckAsync(app, s, new() { ["QTY"] = "x" }));
         // rows: 0 too few, 1 and 2 within
         var svc = app.Get<IApplyTableAppService>();
         Assert.Equal(new[] { "ord table指标至少填写1条，已填写0条！" }, await svc.SpeedCheckDataAsync("k1", "b1"));

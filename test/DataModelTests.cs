@@ -156,6 +156,11 @@ public class DataModelTests
         Assert.IsType<DataModelImportStartEto>(app.Events[^2]);
         Assert.Equal("更新", (await SheetAsync(app, ((DataModelImportCompleteEto)app.Events[^1]).Output, 1))[2, 4].Value);
         Assert.Equal(("plum2", 4L), ((await s.GetAsync(t, "r3"))["NAME"], await s.GetCountAsync(t)));
+        // start row and column skip a title and a margin; a name with no account is kept
+        var offset = Xlsx(new[] { "title" }, new[] { "", "Id", "OWNER" }, new[] { "x", "i2", "zed" });
+        await s.ImportAsync(new DataModelImportDto { TableId = t, File = new RemoteStreamContent(new MemoryStream(offset), "in.xlsx"), UserNameColumn = "OWNER", StartRow = 1, StartColumn = 1 });
+        c = await SheetAsync(app, ((DataModelImportCompleteEto)app.Events.Last()).Output, 1);
+        Assert.Equal(("导入结果", "新增", "zed"), (c[0, 2].Value, c[1, 2].Value, (await s.GetAsync(t, "i2"))["OWNER"]));
         // an .xls upload; a TRUE cell reads back as a bool
         var flags = (await app.PublishedTableAsync("flag", ("NAME", FieldType.Text), ("PAID", FieldType.Boolean))).Id;
         var xls = new NPOI.HSSF.UserModel.HSSFWorkbook();
@@ -225,7 +230,10 @@ public class DataModelTests
         await jobs.EnqueueAsync(new DataModelImportArgs { TableId = t, BlobId = Guid.NewGuid() });
         var failed = app.Events.OfType<DataModelImportCompleteEto>().ToList();
         Assert.Equal(("文件格式不是excel", "tableId 实例不存在", false), (failed[0].Output, failed[1].Output, failed.Any(e => e.Success)));
+        // a template that is empty or no workbook fails the export
         await s.ExportAsync(new DataModelExportByTemplateDto { TableId = t, TemplateBlobId = Guid.NewGuid(), Filter = new FilterDto() });
-        Assert.IsType<DataModelExportStartEto>(app.Events.Last());
+        await s.ExportAsync(new DataModelExportByTemplateDto { TableId = t, TemplateBlobId = csv.Id, Filter = new FilterDto() });
+        var export = app.Events.OfType<DataModelExportCompleteEto>().ToList();
+        Assert.Equal(("模板文件不存在", "文件格式不是excel", false), (export[0].Output, export[1].Output, export.Any(e => e.Success)));
     }
 }

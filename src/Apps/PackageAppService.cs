@@ -41,9 +41,8 @@ namespace IxvoLio.Abp.LowCode.Apps
 
         protected override async Task<IQueryable<Package>> CreateFilteredQueryAsync(PackageListDto input)
         {
-            // The text filter matches a name substring, but a namespace only on exact equality, so
-            // lower-case input will not match stored upper-case namespaces.
-            return (await _packageRepository.WithDetailsAsync().ConfigureAwait(false)).WhereIf(!input.Filter.IsNullOrWhiteSpace(), x => x.Name.Contains(input.Filter) || x.NameSpace.Equals(input.Filter))
+            // The text filter matches a name substring, or a namespace whole in any case.
+            return (await _packageRepository.WithDetailsAsync().ConfigureAwait(false)).WhereIf(!input.Filter.IsNullOrWhiteSpace(), x => x.Name.Contains(input.Filter) || x.NameSpace.Equals(input.Filter.ToUpper()))
                        .WhereIf(input.Flag.HasValue, x => x.Flag.Equals(input.Flag))
                        .WhereIf(input.GroupId.HasValue, x => x.GroupId.Equals(input.GroupId));
         }

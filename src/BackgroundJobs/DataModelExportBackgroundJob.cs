@@ -15,6 +15,7 @@ using System.Linq;
 using IxvoLio.Abp.LowCode.Repositories;
 using IxvoLio.Abp.LowCode;
 using IxvoLio.Abp.LowCode.Entities;
+using Volo.Abp;
 
 namespace IxvoLio.Abp.LowCode.BackgroundJobs
 {
@@ -48,8 +49,8 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
             if (args.TableId == Guid.Empty) return;
             _logger.LogInformation("lowcode DataModelExportBackgroundJob ExecuteAsync");
             Guid batchId = _guidGenerator.Create();
-            // The start event goes out before the table lookup, so every later exit except the two
-            // early template returns publishes a matching complete event with the same batchId.
+            // The start event goes out before the table lookup, so every later exit publishes a
+            // matching complete event with the same batchId.
             await _distributedEventBus.PublishAsync(new DataModelExportStartEto
             {
                 Id = batchId,
@@ -100,8 +101,8 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
                     }
                 }
 
-                // With a template, an empty file or a non-Excel extension returns without
-                // uploading and without publishing a complete event.
+                // With a template, an empty file or a non-Excel extension fails the export without
+                // uploading.
                 if (args.TemplateBlobId != null)
                 {
                     //1读取模板文件
@@ -109,12 +110,12 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
 
                     if (file.IsFileEmpty)
                     {
-                        return;
+                        throw new UserFriendlyException("模板文件不存在");
                     }
                     var extension = Path.GetExtension(file.Info.FilePath.ToLower());
                     if (!new string[] { ".xls", ".xlsx" }.Contains(extension))
                     {
-                        return;
+                        throw new UserFriendlyException("文件格式不是excel");
                     }
                     firstBook = new Workbook(new MemoryStream(file.Bytes));
                     //2设置模板智能标记
@@ -145,9 +146,8 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
                             var field = table.Fields.FirstOrDefault(x => x.Code.ToUpper().Equals(fieldName.ToUpper()));
                             if (field != null)
                             {
-                                // Two filter names that resolve to the same field code make Add
-                                // throw a duplicate-key exception, which fails the whole export.
-                                columnsDic.Add(field.Code, field.Name);
+                                // A field named twice keeps one column, at its first place.
+                                columnsDic[field.Code] = field.Name;
                             }
                         }
                     }

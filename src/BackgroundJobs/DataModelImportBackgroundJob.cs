@@ -151,7 +151,7 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
             Cells cells = excel.Worksheets[0].Cells;
             // The row at startRow is taken as the header, giving column names, and the range runs
             // to the last used cell; all values are read as strings.
-            DataTable dt = cells.ExportDataTableAsString(startRow, startColumn, cells.MaxRow + 1, cells.MaxColumn + 1, true);
+            DataTable dt = cells.ExportDataTableAsString(startRow, startColumn, cells.MaxRow + 1 - startRow, cells.MaxColumn + 1 - startColumn, true);
             // The user-name column is matched against the header text from the sheet, so it must
             // equal that header exactly.
             if (!userNameColumn.IsNullOrWhiteSpace() && dt.Columns.Contains(userNameColumn))
@@ -160,13 +160,13 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
                 foreach (DataRow row in dt.Rows)
                 {
                     var obj = row[userNameColumn];
-                    // Blank user-name cells are kept as they are and are not resolved.
+                    // Blank user-name cells, and names that match no account, are kept as they are.
                     if (obj != null && !obj.ToString().IsNullOrWhiteSpace())
                     {
                         var user = await _userAppService.FindByUsernameAsync(obj.ToString()).ConfigureAwait(false);
                         // Each non-blank name costs one lookup; the replaced value is a user Guid
                         // placed in a string column.
-                        row[userNameColumn] = user.Id;//值替换按id存储
+                        row[userNameColumn] = (object)user?.Id ?? obj;//值替换按id存储
                     }
                 }
             }
@@ -183,7 +183,7 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
             memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
             //上传文件
 
-            var x = Path.GetExtension(fileInfo.FilePath.ToLower());
+            var x = Path.GetExtension(fileInfo.FilePath);
             // Example: "up/data.xls" gives the name "data_imported.xlsx" and the folder "up/".
             // Replace drops every occurrence of the extension text, not only the final one.
             var name = fileInfo.FilePath.Substring(fileInfo.FilePath.LastIndexOf("/") + 1).Replace(x, "") + "_imported.xlsx";

@@ -64,7 +64,7 @@ namespace IxvoLio.Abp.LowCode.DataModels
             var entities = await AsyncExecuter.ToListAsync(query);
             return await MapToGetListOutputDtosAsync(entities);
         }
-        [Authorize("LowCode.Table")]
+        [Authorize("LowCode.Table.Edit")]
         public async Task PublishAsync(Guid id)
         {
             await _dataModelRepository.BuildTableAsync(id);

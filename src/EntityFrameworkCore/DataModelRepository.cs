@@ -155,7 +155,7 @@ namespace IxvoLio.Abp.LowCode.EntityFrameworkCore
             var rows = (await GetListAsync(tableId, filter)).ToList();
             var table = await GetTableAsync(tableId);
             var dataTable = new DataTable();
-            foreach (var name in filter?.Fields?.Any() == true ? filter.Fields.Select(table.Column) : table.Columns.Select(c => c.Code))
+            foreach (var name in filter?.Fields?.Any() == true ? filter.Fields.Select(table.Column).Distinct() : table.Columns.Select(c => c.Code))
                 dataTable.Columns.Add(name, typeof(object));
             foreach (var row in rows) dataTable.Rows.Add(row.Values.Select(v => v ?? DBNull.Value).ToArray());
             return dataTable;
