@@ -41,16 +41,16 @@ public class ApplyFieldAppService :
 
     public async Task<List<FieldDetailDto>> FieldListAsync(Guid appFieldGroupId)
     {
-        // logQueryable holds the field rows and fieldQueryable holds the group-to-field link rows.
-        var logQueryable   = await _fieldRepository.GetQueryableAsync().ConfigureAwait(false);
-        var fieldQueryable = await _applyFieldRepository.GetQueryableAsync().ConfigureAwait(false);
+        // fieldQueryable holds the field rows and applyFieldQueryable holds the group-to-field link rows.
+        var fieldQueryable      = await _fieldRepository.GetQueryableAsync().ConfigureAwait(false);
+        var applyFieldQueryable = await _applyFieldRepository.GetQueryableAsync().ConfigureAwait(false);
 
         // Inner join, so link rows whose field is unpublished or missing are dropped. An unknown
         // group id yields an empty list rather than an error. Id is the field's id, while
         // ApplyFieldId is the link row's id.
-        return fieldQueryable
+        return applyFieldQueryable
             .Where(at => at.ApplyFieldGroupId == appFieldGroupId)
-            .Join(logQueryable.Where(f => f.Published),
+            .Join(fieldQueryable.Where(f => f.Published),
                 at => at.FieldId,//左侧字段
                 t => t.Id,//右侧字段
                 (at,t) => new FieldDetailDto

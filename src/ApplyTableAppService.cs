@@ -65,8 +65,8 @@ namespace IxvoLio.Abp.LowCode
         [Authorize("LowCode.ApplyTable")]
         public async Task<ApplyTableDto> ApplyTableAsync(Guid applyTableId)
         {
-            var f = await _applyTableRepository.ApplyTableAsync(applyTableId);
-            return ObjectMapper.Map<ApplyTable, ApplyTableDto>(f);
+            var applyTable = await _applyTableRepository.ApplyTableAsync(applyTableId);
+            return ObjectMapper.Map<ApplyTable, ApplyTableDto>(applyTable);
         }
 
         /// <summary>
@@ -117,8 +117,8 @@ namespace IxvoLio.Abp.LowCode
             var tableGroup = await _applyTableGroupRepository.FindAsync(atg => atg.Id == tableGroupId && atg.Flag == 1);
             if (tableGroup is null) throw new UserFriendlyException("没有对应的指标组或未启用！");
 
-            var rest = ObjectMapper.Map<ApplyTableGroup, StructDataDto>(tableGroup);
-            rest.TableStructAndData = new List<TableStructAndData>(tableGroup.ApplyTables.Count);
+            var result = ObjectMapper.Map<ApplyTableGroup, StructDataDto>(tableGroup);
+            result.TableStructAndData = new List<TableStructAndData>(tableGroup.ApplyTables.Count);
             //指标列表
             var tableIds = tableGroup.ApplyTables.Select(at => at.TableId);
             var tables = await _tableRepository.GetListAsync(t => tableIds.Contains(t.Id));
@@ -140,15 +140,15 @@ namespace IxvoLio.Abp.LowCode
             };
             foreach (var tableItem in tables) //循环填充指标数据
             {
-                var tt = ObjectMapper.Map<Table, TableStructAndData>(tableItem);
-                tt.FieldGroupStruct = new List<FieldGroupStruct>();
+                var tableStruct = ObjectMapper.Map<Table, TableStructAndData>(tableItem);
+                tableStruct.FieldGroupStruct = new List<FieldGroupStruct>();
                 //1.获取填充的数据
-                tt.Data = await _dataModelRepository.GetListAsync(tableItem.Id, filter);
+                tableStruct.Data = await _dataModelRepository.GetListAsync(tableItem.Id, filter);
                 //2.获取指标下数据表的字段数据
-                var ap = await ApplyTableAsync(tableGroup.ApplyTables.First(at => at.TableId == tableItem.Id).Id);
-                if (ap is not null && !ap.ApplyFieldGroups.IsNullOrEmpty()) //有字段组
+                var applyTable = await ApplyTableAsync(tableGroup.ApplyTables.First(at => at.TableId == tableItem.Id).Id);
+                if (applyTable is not null && !applyTable.ApplyFieldGroups.IsNullOrEmpty()) //有字段组
                 {
-                    foreach (var g in ap.ApplyFieldGroups)
+                    foreach (var g in applyTable.ApplyFieldGroups)
                     {
                         var fg = ObjectMapper.Map<ApplyFieldGroupDto, FieldGroupStruct>(g);
                         fg.FieldStruct = new List<FieldStruct>();
@@ -162,12 +162,12 @@ namespace IxvoLio.Abp.LowCode
                                 fg.FieldStruct.Add(fs);
                             }
                         }
-                        tt.FieldGroupStruct.Add(fg);
+                        tableStruct.FieldGroupStruct.Add(fg);
                     }
                 }
-                rest.TableStructAndData.Add(tt);
+                result.TableStructAndData.Add(tableStruct);
             }
-            return rest;
+            return result;
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace IxvoLio.Abp.LowCode
                 var applyFieldQuery = await _applyFieldRepository.GetQueryableAsync();
                 var fieldQuery = await _fieldRepository.GetQueryableAsync();
 
-                var rest = applyFieldQuery
+                var result = applyFieldQuery
                  .Where(af => appTable.ApplyFieldGroups.Select(afg => afg.Id).Contains(af.ApplyFieldGroupId))
                  .Join(fieldQuery.Where(f => f.Flag == 1),
                  af => af.FieldId,
@@ -277,7 +277,7 @@ namespace IxvoLio.Abp.LowCode
                      Format = f.Format,
                      Rules = af.Rules
                  }).ToList();
-                return rest;
+                return result;
             }
             return null;
         }

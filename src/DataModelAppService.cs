@@ -88,8 +88,7 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
     public async Task<long> GetCountAsync(Guid tableId, FilterDto filter = null)
     {
         var f = ObjectMapper.Map<FilterDto, Filter>(filter);
-        var count = await _repository.GetCountAsync(tableId, f);
-        return count;
+        return await _repository.GetCountAsync(tableId, f);
     }
 
     /// <summary>
@@ -225,7 +224,7 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
             resultList.Add(await ConvertToStandardDataAsync(item, table.Fields));
         }
 
-        return new PagedResultDto<IDictionary<string, StandardDataModelDto>>(count, resultList.ToList());
+        return new PagedResultDto<IDictionary<string, StandardDataModelDto>>(count, resultList);
     }
 
     /// <summary>
@@ -267,8 +266,8 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
         }
 
         if (input.File.FileName != null &&
-            (input.File.FileName.ToLower().EndsWith(".xlsx", System.StringComparison.Ordinal)
-             || input.File.FileName.ToLower().EndsWith(".xls", System.StringComparison.Ordinal)))
+            (input.File.FileName.ToLower().EndsWith(".xlsx", StringComparison.Ordinal)
+             || input.File.FileName.ToLower().EndsWith(".xls", StringComparison.Ordinal)))
         {
             var blob = await _blobFileAppService.UploadFileAsync(new UploadStreamInputDto()
             {
@@ -277,7 +276,7 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
                 ProviderKey = input.TableId + ":" + _guidGenerator.Create(),
                 File = await input.File.GetStream().GetAllBytesAsync(),
                 UserId = CurrentUser.Id,
-                FolderPath = $"import/lowcode/{System.DateTime.Now:yyyyMMdd}/"
+                FolderPath = $"import/lowcode/{DateTime.Now:yyyyMMdd}/"
             });
             await _backgroundJobManager.EnqueueAsync(new DataModelImportArgs()
             {
@@ -305,8 +304,8 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
             return;
         }
 
-        if (blob.Info.FilePath.ToLower().EndsWith(".xlsx", System.StringComparison.Ordinal)
-            || blob.Info.FilePath.ToLower().EndsWith(".xls", System.StringComparison.Ordinal))
+        if (blob.Info.FilePath.ToLower().EndsWith(".xlsx", StringComparison.Ordinal)
+            || blob.Info.FilePath.ToLower().EndsWith(".xls", StringComparison.Ordinal))
         {
             await _backgroundJobManager.EnqueueAsync(ObjectMapper.Map<DataModelImportByBlobDto, DataModelImportArgs>(input));
         }
@@ -410,7 +409,7 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
                 },
                 () => new DistributedCacheEntryOptions()
                 {
-                    AbsoluteExpirationRelativeToNow = System.TimeSpan.FromMinutes(5)
+                    AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(5)
                 });
 
             if (cacheItem is not null)
@@ -430,7 +429,7 @@ public class DataModelAppService : ApplicationService, IDataModelAppService
     /// <returns></returns>
     public async Task<string> InsertAsync(Guid tableId, Dictionary<string, string> data)
     {
-        return (await _repository.InsertAsync(tableId, this.Convert(data)))?.ToString();
+        return (await _repository.InsertAsync(tableId, Convert(data)))?.ToString();
     }
 
     /// <summary>

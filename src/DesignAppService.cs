@@ -40,12 +40,12 @@ namespace IxvoLio.Abp.LowCode
 
         public async Task<DesignDto> PublishAsync(Guid id)
         {
-            var x = await _repository.GetAsync(id).ConfigureAwait(false);
+            var design = await _repository.GetAsync(id).ConfigureAwait(false);
             // Publishes the stored version in place and leaves its version number and latest flag
             // as they are.
-            x.Published = true;
-            x = await _repository.UpdateAsync(x).ConfigureAwait(false);
-            return ObjectMapper.Map<Design, DesignDto>(x);
+            design.Published = true;
+            design = await _repository.UpdateAsync(design).ConfigureAwait(false);
+            return ObjectMapper.Map<Design, DesignDto>(design);
         }
 
         private async Task<DesignDto> InsertAsync(CreateDesignDto input, bool isPublish = false)

@@ -34,8 +34,8 @@ public class FieldAppService : CrudAppService<Field, FieldDto, Guid, FieldListDt
 
    protected override async Task<IQueryable<Field>> CreateFilteredQueryAsync(FieldListDto input)
    {
-      var repo = await _repository.WithDetailsAsync().ConfigureAwait(false);
-      return repo
+      var query = await _repository.WithDetailsAsync().ConfigureAwait(false);
+      return query
          .WhereIf(input.Flag.HasValue, p => p.Flag.Equals(input.Flag))
          .WhereIf(!input.Filter.IsNullOrWhiteSpace(), x => x.Code.ToUpper().Equals(input.Filter.ToUpper()) || x.Name.Contains(input.Filter))
          .WhereIf(input.TableId.HasValue, p => p.TableId.Equals(input.TableId))
@@ -118,8 +118,8 @@ public class FieldAppService : CrudAppService<Field, FieldDto, Guid, FieldListDt
       var dtos = await base.MapToGetListOutputDtosAsync(entities).ConfigureAwait(false);
       // One group query runs per field that has a group, even when several fields share the same
       // group.
-      var groups = dtos.Where(dto => dto.GroupId.HasValue);
-      foreach (var dto in groups)
+      var dtosWithGroup = dtos.Where(dto => dto.GroupId.HasValue);
+      foreach (var dto in dtosWithGroup)
       {
          var group = await _groupRepository.FindAsync(dto.GroupId.Value).ConfigureAwait(false);
          dto.Group = ObjectMapper.Map<Group, GroupDto>(group);

@@ -105,10 +105,10 @@ namespace IxvoLio.Abp.LowCode
             }
 
             // Column headers are taken from the DescriptionAttribute on each DTO property.
-            var dtPackage = ObjectMapper.Map<List<Table>, List<Dtos.TableDtos.TableDto>>(tables).ToTable<Dtos.TableDtos.TableDto, DescriptionAttribute>(true);
+            var dataTable = ObjectMapper.Map<List<Table>, List<Dtos.TableDtos.TableDto>>(tables).ToTable<Dtos.TableDtos.TableDto, DescriptionAttribute>(true);
 
             var bookStream = new MemoryStream();
-            _asposeExcelExport.ExportExcel(dtPackage, (book) =>
+            _asposeExcelExport.ExportExcel(dataTable, (book) =>
             {
                 // The workbook is saved inside the callback and rewound there, so the returned
                 // stream starts at position 0.
@@ -128,18 +128,18 @@ namespace IxvoLio.Abp.LowCode
         public async Task<Stream> ExportFieldAsync(Guid? tableId)
         {
             // A null or empty table id exports the fields of every table.
-            var tables = (await _fieldRepository.GetQueryableAsync().ConfigureAwait(false))
-                .WhereIf<Field>(tableId != null && tableId != Guid.Empty, t => t.TableId == tableId)
+            var fields = (await _fieldRepository.GetQueryableAsync().ConfigureAwait(false))
+                .WhereIf<Field>(tableId != null && tableId != Guid.Empty, f => f.TableId == tableId)
                 .ToList();
-            if (tables.IsNullOrEmpty())
+            if (fields.IsNullOrEmpty())
             {
                 return null;
             }
 
-            var dtPackage = ObjectMapper.Map<List<Field>, List<Dtos.FieldDtos.FieldDto>>(tables).ToTable<Dtos.FieldDtos.FieldDto, DescriptionAttribute>(true);
+            var dataTable = ObjectMapper.Map<List<Field>, List<Dtos.FieldDtos.FieldDto>>(fields).ToTable<Dtos.FieldDtos.FieldDto, DescriptionAttribute>(true);
 
             var bookStream = new MemoryStream();
-            _asposeExcelExport.ExportExcel(dtPackage, (book) =>
+            _asposeExcelExport.ExportExcel(dataTable, (book) =>
             {
                 book.Save(bookStream, new OoxmlSaveOptions(Aspose.Cells.SaveFormat.Xlsx));
                 bookStream.Flush();
@@ -340,7 +340,7 @@ namespace IxvoLio.Abp.LowCode
                     // 3.14. decimal.Round uses banker's rounding, so 2.345 becomes 2.34. A Scale
                     // above 28 or below 0 throws.
                     decimal decimalResult = decimal.TryParse(valStr, out decimal dResult) ? dResult : 0;
-                    val = field.Scale == null ? decimalResult : decimal.Round(decimalResult, (int)(field.Scale.Value));
+                    val = field.Scale == null ? decimalResult : decimal.Round(decimalResult, field.Scale.Value);
                     break;
                 case Enums.FieldType.StandardDate:
                     // A date that does not parse keeps its original object, so the raw value is

@@ -13,7 +13,6 @@ using Microsoft.Extensions.Logging;
 using Volo.Abp.Guids;
 using System.Linq;
 using IxvoLio.Abp.LowCode.Repositories;
-using IxvoLio.Abp.LowCode;
 using IxvoLio.Abp.LowCode.Entities;
 using Volo.Abp;
 
@@ -173,14 +172,14 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
                     foreach (DataRow row in dt.Rows)
                     {
                         currentCell = 0;
-                        foreach (var filedName in columnsDic.Keys)
+                        foreach (var fieldName in columnsDic.Keys)
                         {
                             // A selected field with no column in the query result still takes a
                             // header cell and leaves its data cell blank, so the columns stay
                             // aligned with the headers.
-                            if (dt.Columns.Contains(filedName))
+                            if (dt.Columns.Contains(fieldName))
                             {
-                                cells[currentRow, currentCell].Value = row[filedName];
+                                cells[currentRow, currentCell].Value = row[fieldName];
                             }
 
                             currentCell++;
@@ -195,7 +194,7 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
                 firstBook.Save(memoryStream, Aspose.Cells.SaveFormat.Xlsx);
                 // The stream is rewound after saving, although the upload reads it through
                 // ToArray.
-                memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
+                memoryStream.Seek(0, SeekOrigin.Begin);
 
                 //上传文件
                 var fileName = $"[{ table.Id}]{table.Name}数据导出记录.xlsx";
@@ -225,7 +224,7 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
                 }).ConfigureAwait(false);
 
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any failure after the table check, including one during upload, is reported as
                 // an unsuccessful complete event with the exception message, and the job itself

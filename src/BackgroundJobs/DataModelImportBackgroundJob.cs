@@ -166,27 +166,27 @@ namespace IxvoLio.Abp.LowCode.BackgroundJobs
                         var user = await _userAppService.FindByUsernameAsync(obj.ToString()).ConfigureAwait(false);
                         // Each non-blank name costs one lookup; the replaced value is a user Guid
                         // placed in a string column.
-                        row[userNameColumn] = (object)user?.Id ?? obj;//值替换按id存储
+                        row[userNameColumn] = user?.Id ?? obj;//值替换按id存储
                     }
                 }
             }
 
             // Rows are written through the repository, where the repeat mode decides how rows that
             // already exist are handled; the returned table becomes the "result" sheet.
-            var db = await _dataModelRepository.ImportAsync(tableId, dt, userNameColumn, repeat).ConfigureAwait(false);
+            var result = await _dataModelRepository.ImportAsync(tableId, dt, userNameColumn, repeat).ConfigureAwait(false);
             //处理结果返回给前台
-            excel.Worksheets.Add("result").Cells.ImportData(db, 0, 0, new ImportTableOptions());
+            excel.Worksheets.Add("result").Cells.ImportData(result, 0, 0, new ImportTableOptions());
 
             using var memoryStream = new MemoryStream();
             //保存excel
             excel.Save(memoryStream, Aspose.Cells.SaveFormat.Xlsx);
-            memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
+            memoryStream.Seek(0, SeekOrigin.Begin);
             //上传文件
 
-            var x = Path.GetExtension(fileInfo.FilePath);
+            var extension = Path.GetExtension(fileInfo.FilePath);
             // Example: "up/data.xls" gives the name "data_imported.xlsx" and the folder "up/".
             // Replace drops every occurrence of the extension text, not only the final one.
-            var name = fileInfo.FilePath.Substring(fileInfo.FilePath.LastIndexOf("/") + 1).Replace(x, "") + "_imported.xlsx";
+            var name = fileInfo.FilePath.Substring(fileInfo.FilePath.LastIndexOf("/") + 1).Replace(extension, "") + "_imported.xlsx";
             var folder = fileInfo.FilePath.Substring(0, fileInfo.FilePath.LastIndexOf("/") + 1);
             return await _blobFileAppService.UploadFileAsync(new UploadStreamInputDto
             {

@@ -73,13 +73,13 @@ namespace IxvoLio.Abp.LowCode.DataModels
         [Authorize("LowCode.Table")]
         public async Task<TableDto> GetAsync(Guid packageId, String code)
         {
-            var entity = await _tableRepository.GetAsync(oo => oo.Code == code && oo.PackageId == packageId);
+            var entity = await _tableRepository.GetAsync(x => x.Code == code && x.PackageId == packageId);
             return await MapToGetOutputDtoAsync(entity);
         }
 
         public async Task<TableDto> FindAsync(Guid packageId, String code)
         {
-            var entity = await _tableRepository.FindAsync(oo => oo.Code == code && oo.PackageId == packageId);
+            var entity = await _tableRepository.FindAsync(x => x.Code == code && x.PackageId == packageId);
             return await MapToGetOutputDtoAsync(entity);
         }
 

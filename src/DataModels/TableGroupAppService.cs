@@ -40,7 +40,7 @@ public class TableGroupAppService
     {
         // Only groups whose Flag is 1 are fetched; other rows are skipped even when their id is
         // requested. Duplicate ids yield each group once.
-        var lst = await this._repository.GetListAsync(tg => tableGroupIdList.Contains(tg.Id) && tg.Flag == 1).ConfigureAwait(false);
+        var lst = await _repository.GetListAsync(tg => tableGroupIdList.Contains(tg.Id) && tg.Flag == 1).ConfigureAwait(false);
         // Returns null rather than an empty list when no group matches, so callers must check for
         // null before iterating. The mapped list keeps the order the repository returned, not the
         // order of the requested ids.
