@@ -49,7 +49,7 @@ public class ApplyTests
         await app.Get<IDataModelAppService>().InsertAsync(tableId, new() { ["NAME"] = name, ["QTY"] = qty, ["ParentId"] = parent });
 
     [Fact]
-    public async Task J10_applies_crud_key_filter_and_enabled_groups()
+    public async Task Applies_crud_key_filter_and_enabled_groups()
     {
         await using var app = await TestApp.StartAsync();
         var s = await BuildAsync(app);
@@ -69,7 +69,7 @@ public class ApplyTests
     }
 
     [Fact]
-    public async Task J11_J13_apply_tables_field_groups_and_fields()
+    public async Task Apply_tables_field_groups_and_fields()
     {
         await using var app = await TestApp.StartAsync();
         var s = await BuildAsync(app);
@@ -101,7 +101,7 @@ public class ApplyTests
     }
 
     [Fact]
-    public async Task J14_struct_data_gives_rows_and_field_groups_of_enabled_group()
+    public async Task Struct_data_gives_rows_and_field_groups_of_enabled_group()
     {
         await using var app = await TestApp.StartAsync();
         var s = await BuildAsync(app);
@@ -121,7 +121,7 @@ public class ApplyTests
         app.Get<IApplyTableAppService>().CheckDataAsync(new CheckDataDto { TableGroupId = s.G1, TableId = s.TableId, Data = data });
 
     [Fact]
-    public async Task J15_check_data_gives_one_tip_per_broken_rule()
+    public async Task Check_data_gives_one_tip_per_broken_rule()
     {
         await using var app = await TestApp.StartAsync();
         var s = await BuildAsync(app);
@@ -131,7 +131,7 @@ public class ApplyTests
     }
 
     [Fact]
-    public async Task J16_speed_check_counts_rows_and_checks_each_row_naming_the_table()
+    public async Task Speed_check_counts_rows_and_checks_each_row_naming_the_table()
     {
         await using var app = await TestApp.StartAsync();
         var s = await BuildAsync(app);

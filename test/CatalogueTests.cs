@@ -18,7 +18,7 @@ public class CatalogueTests
     static string Joined<T>(IEnumerable<T> xs, Func<T, string> f) => string.Join(",", xs.Select(f));
 
     [Fact]
-    public async Task J1_J2_groups_lists_and_find()
+    public async Task Groups_lists_and_find()
     {
         await using var app = await TestApp.StartAsync();
         var s = app.Get<IGroupAppService>();
@@ -40,7 +40,7 @@ public class CatalogueTests
     }
 
     [Fact]
-    public async Task J3_package_groups_check_and_list()
+    public async Task Package_groups_check_and_list()
     {
         await using var app = await TestApp.StartAsync();
         var s = app.Get<IPackageGroupAppService>();
@@ -56,7 +56,7 @@ public class CatalogueTests
     }
 
     [Fact]
-    public async Task J4_packages_filters_exist_and_find()
+    public async Task Packages_filters_exist_and_find()
     {
         await using var app = await TestApp.StartAsync();
         var g = await app.Get<IGroupAppService>().CreateAsync(new() { Code = "g" });
@@ -74,7 +74,7 @@ public class CatalogueTests
     }
 
     [Fact]
-    public async Task J5_table_groups_enabled_among_ids_or_null()
+    public async Task Table_groups_enabled_among_ids_or_null()
     {
         await using var app = await TestApp.StartAsync();
         var s = app.Get<ITableGroupAppService>();
@@ -85,7 +85,7 @@ public class CatalogueTests
     }
 
     [Fact]
-    public async Task J6_J7_tables_lookups_and_publish_builds_the_store()
+    public async Task Tables_lookups_and_publish_builds_the_store()
     {
         await using var app = await TestApp.StartAsync();
         var g = await app.Get<IGroupAppService>().CreateAsync(new() { Code = "g" });
@@ -113,7 +113,7 @@ public class CatalogueTests
     }
 
     [Fact]
-    public async Task J8_fields_filters_and_lookups()
+    public async Task Fields_filters_and_lookups()
     {
         await using var app = await TestApp.StartAsync();
         var g = await app.Get<IGroupAppService>().CreateAsync(new() { Code = "g" });
@@ -136,7 +136,7 @@ public class CatalogueTests
     }
 
     [Fact]
-    public async Task J9_designs_save_publish_get_and_list()
+    public async Task Designs_save_publish_get_and_list()
     {
         await using var app = await TestApp.StartAsync();
         var s = app.Get<IDesignAppService>();

@@ -51,7 +51,7 @@ public class DataModelTests
         new Workbook(new MemoryStream((await app.Get<IBlobFileAppService>().GetFileAsync((Guid)blobId)).Bytes)).Worksheets[sheet].Cells;
 
     [Fact]
-    public async Task J17_writes_rows()
+    public async Task Writes_rows()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
@@ -66,7 +66,7 @@ public class DataModelTests
     }
 
     [Fact]
-    public async Task J18_deletes_rows()
+    public async Task Deletes_rows()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
@@ -77,7 +77,7 @@ public class DataModelTests
     }
 
     [Fact]
-    public async Task J19_reads_rows_by_filter()
+    public async Task Reads_rows_by_filter()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
@@ -92,7 +92,7 @@ public class DataModelTests
     }
 
     [Fact]
-    public async Task J20_aggregates_a_field()
+    public async Task Aggregates_a_field()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
@@ -101,7 +101,7 @@ public class DataModelTests
     }
 
     [Fact]
-    public async Task J21_standard_values_by_field_type()
+    public async Task Standard_values_by_field_type()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
@@ -120,7 +120,7 @@ public class DataModelTests
     }
 
     [Fact]
-    public async Task J22_verifies_unique()
+    public async Task Verifies_unique()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
@@ -139,7 +139,7 @@ public class DataModelTests
     }
 
     [Fact]
-    public async Task J23_imports_an_upload_and_a_blob()
+    public async Task Imports_an_upload_and_a_blob()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
@@ -178,7 +178,7 @@ public class DataModelTests
     }
 
     [Fact]
-    public async Task J24_exports_plain_and_by_template()
+    public async Task Exports_plain_and_by_template()
     {
         await using var app = await TestApp.StartAsync();
         var (t, s) = await OrdersAsync(app);
